@@ -19,6 +19,7 @@ namespace DeOlhoNoImposto_dwl
     {
 
         private string Token = "YOUR_IBPT_TOKEN";
+        private string UrlIBPT = "https://apidoni.ibpt.org.br/api/v1/produtos";
 
 
         // ---- Parâmetros do DeOlhoNoImposto.CFG ----
@@ -115,7 +116,7 @@ namespace DeOlhoNoImposto_dwl
                 parametros.Add("valor", amostraNCM.Venda.ToString().Replace(",","."));
                 parametros.Add("gtin", "Sem GTIN");
 
-                Uri url = new Uri("https://apidoni.ibpt.org.br/api/v1/produtos" + ToQueryString(parametros));
+                Uri url = new Uri(UrlIBPT + ToQueryString(parametros));
 
                 HttpClient cliente = new HttpClient { BaseAddress = url };
                 using (HttpClient client = cliente)
@@ -358,6 +359,7 @@ namespace DeOlhoNoImposto_dwl
                 string strTipoMensagem = System.Text.RegularExpressions.Regex.Match(xmlCfg, @"<TipoMensagem>(.*)</TipoMensagem>").Groups[1].Value;
                 OptanteCartaz = System.Text.RegularExpressions.Regex.Match(xmlCfg, @"<OptanteCartaz>(.*)</OptanteCartaz>").Groups[1].Value.ToUpper().CompareTo("S") == 0;
                 string tokenIBPT = System.Text.RegularExpressions.Regex.Match(xmlCfg, @"<TokenIBPT>(.*)</TokenIBPT>").Groups[1].Value;
+                string urlIBPT = System.Text.RegularExpressions.Regex.Match(xmlCfg, @"<UrlIBPT>(.*)</UrlIBPT>").Groups[1].Value;
 
                 if (strTipoMensagem.Trim() == "1") TipoMensagem = 1;
                 else TipoMensagem = 2;
@@ -367,6 +369,8 @@ namespace DeOlhoNoImposto_dwl
                     Token = tokenIBPT;
                     Cnpj = "";
                 }
+
+                if (!string.IsNullOrWhiteSpace(urlIBPT)) UrlIBPT = urlIBPT;
             }
 
             WelroRelSQL welroRelSQL = new WelroRelSQL();

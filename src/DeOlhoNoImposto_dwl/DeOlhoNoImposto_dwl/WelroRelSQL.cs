@@ -35,7 +35,7 @@ namespace DeOlhoNoImposto_dwl
 
             string fileName = diretorio + "Parconex.DBF";
 
-            DataTable parconex = LerDBF(fileName, "strconv(ALLTRIM(substr(server, 1, 100)), 15) as servidor, strconv(ALLTRIM(substr(user, 1, 50)), 15) as usuario, strconv(ALLTRIM(substr(password, 1, 50)), 15) as senha, strconv(ALLTRIM(substr(database, 1, 50)), 15) as base");
+            DataTable parconex = LerDBF(fileName, "strconv(ALLTRIM(substr(server, 1, 100)), 15) as servidor, strconv(ALLTRIM(substr(user, 1, 50)), 15) as usuario, strconv(ALLTRIM(substr(password, 1, 50)), 15) as senha, strconv(ALLTRIM(substr(database, 1, 50)), 15) as base", "");
 
             Servidor = CodeDecript(StringHexToByteArray(parconex.Rows[0][0].ToString().Trim()));
             Usuario = CodeDecript(StringHexToByteArray(parconex.Rows[0][1].ToString().Trim()));
