@@ -59,12 +59,14 @@ namespace DeOlhoNoImposto_dwl.Tests
             Assert.False(File.Exists(Path.Combine(pasta, "TabelaIBPTaxSP.csv")));
         }
 
-        [Fact]
-        public void TokenErrado_NaoGravaTabela()
+        [Theory]
+        [InlineData("TOKEN-STUB-IBPT", "TOKEN-ERRADO")]
+        [InlineData(":8091/", ":1/")]
+        public void SemRespostaDaApi_NaoGravaTabela(string cfgTrocar, string cfgPor)
         {
-            string pasta = ServidoresFixture.PastaNova("TOKEN-STUB-IBPT", "TOKEN-ERRADO");
+            string pasta = ServidoresFixture.PastaNova(cfgTrocar, cfgPor);
 
-            new DeOlhoNoImposto_FromAPI().GerarTabelaIBPT(pasta);
+            Assert.False(new DeOlhoNoImposto_FromAPI().GerarTabelaIBPT(pasta));
             Assert.False(File.Exists(Path.Combine(pasta, "TabelaIBPTaxSP.csv")));
         }
     }

@@ -1,4 +1,6 @@
+using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -26,9 +28,23 @@ namespace DeOlhoNoImposto_dwl.Tests
 
             Assert.Equal(new[] { "localhost", "welro", "Jet#Senha26", "jet" }, new[] { welroRelSQL.Servidor, welroRelSQL.Usuario, welroRelSQL.Senha, welroRelSQL.BaseDados });
             Assert.Equal("Data Source=localhost;Initial Catalog=jet;Integrated Security=False;User ID=welro;Password=Jet#Senha26", welroRelSQL.AdoStringConnection());
-            Assert.Equal("Driver=SQL Server;Server=localhost;Uid=welro;Pwd=Jet#Senha26;DATABASE=jet;WSID=localhost;", welroRelSQL.OdbcStringConnection());
+            Assert.Equal("Driver={SQL Server};Server=localhost;Uid=welro;Pwd=Jet#Senha26;DATABASE=jet;WSID=localhost", welroRelSQL.OdbcStringConnection());
+            welroRelSQL.Senha = "a;b}";
+            Assert.Equal("Driver={SQL Server};Server=localhost;Uid=welro;Pwd={a;b}}};DATABASE=jet;WSID=localhost", welroRelSQL.OdbcStringConnection());
             welroRelSQL.Trusted = true;
             Assert.Equal("Data Source=localhost;Initial Catalog=jet;Integrated Security=True", welroRelSQL.AdoStringConnection());
+            Assert.Equal("Driver={SQL Server};Server=localhost;Trusted_Connection=Yes;DATABASE=jet;WSID=localhost", welroRelSQL.OdbcStringConnection());
+        }
+
+        [Fact]
+        public void LerParconex_SemODbf_MostraACausa()
+        {
+            string pasta = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(pasta);
+
+            Exception erro = Record.Exception(() => welroRelSQL.LerParconex(pasta));
+            Assert.NotNull(erro);
+            Assert.IsNotType<IndexOutOfRangeException>(erro);
         }
 
         [Fact]
@@ -43,6 +59,10 @@ namespace DeOlhoNoImposto_dwl.Tests
 
             Assert.Equal(1, WelroRelSQL.LerDBF(parconex, "where database = '" + todos.Rows[0]["DATABASE"].ToString().Trim() + "'").Rows.Count);
             Assert.Equal(0, WelroRelSQL.LerDBF(parconex, "where database = 'outra'").Rows.Count);
+
+            // Só o nome: lê da pasta atual.
+            Directory.SetCurrentDirectory(Application.StartupPath);
+            Assert.Equal(1, WelroRelSQL.LerDBF("Parconex.DBF").Rows.Count);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace DeOlhoNoImposto_dwl
                 SalvarTabelaCSV();
             }
 
-            return true;
+            return listaDONI.Count > 0;
         }
 
 
@@ -121,7 +121,17 @@ namespace DeOlhoNoImposto_dwl
                 HttpClient cliente = new HttpClient { BaseAddress = url };
                 using (HttpClient client = cliente)
                 {
-                    using (HttpResponseMessage res = client.GetAsync("").Result)
+                    HttpResponseMessage resposta;
+                    try
+                    {
+                        resposta = client.GetAsync("").Result;
+                    }
+                    catch (AggregateException)
+                    {
+                        continue;
+                    }
+
+                    using (HttpResponseMessage res = resposta)
                     {
                         string strRetorno = res.Content.ReadAsStringAsync().Result;
 

@@ -11,7 +11,7 @@ namespace DeOlhoNoImposto_dwl
             if (deOlhoNoImposto.GerarTabelaIBPT(args.Length > 0 ? args[0] : Application.StartupPath))
                 Console.WriteLine("Tabela IBPT baixada: " + deOlhoNoImposto.NomeArquivo);
             else
-                Console.WriteLine("Tabela IBPT mantida (vigente ou optante do cartaz).");
+                Console.WriteLine("Tabela IBPT não baixada (vigente, optante do cartaz ou sem resposta da API).");
             Console.WriteLine("Tabela válida: " + (deOlhoNoImposto.IsValid() ? "sim" : "não"));
         }
     }

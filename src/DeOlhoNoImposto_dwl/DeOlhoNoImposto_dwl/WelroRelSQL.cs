@@ -70,7 +70,25 @@ namespace DeOlhoNoImposto_dwl
         {
             if (string.IsNullOrWhiteSpace(Senha) && !Trusted) LerParconex();
 
-            return @"Driver=SQL Server;Server=" + Servidor + ";Uid=" + Usuario + ";Pwd=" + Senha + ";DATABASE=" + BaseDados + ";WSID=" + Servidor + ";";
+            OdbcConnectionStringBuilder builder = new OdbcConnectionStringBuilder();
+
+            builder.Driver = "SQL Server";
+            builder["Server"] = Servidor;
+
+            if (Trusted)
+            {
+                builder["Trusted_Connection"] = "Yes";
+            }
+            else
+            {
+                builder["Uid"] = Usuario;
+                builder["Pwd"] = Senha;
+            }
+
+            builder["DATABASE"] = BaseDados;
+            builder["WSID"] = Servidor;
+
+            return builder.ToString();
         }
 
         public bool TestarConexão()
@@ -105,7 +123,7 @@ namespace DeOlhoNoImposto_dwl
             if (FileName.LastIndexOf(@"\") == -1)
             {
                 FileNameOnly = FileName;
-                FilePath = Path.GetFullPath(@"");
+                FilePath = Path.GetFullPath(@".");
             }
             else
             {
@@ -144,6 +162,7 @@ namespace DeOlhoNoImposto_dwl
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
             return dt;
