@@ -118,8 +118,7 @@ namespace DeOlhoNoImposto_dwl
 
                 Uri url = new Uri(UrlIBPT + ToQueryString(parametros));
 
-                HttpClient cliente = new HttpClient { BaseAddress = url };
-                using (HttpClient client = cliente)
+                using (HttpClient client = new HttpClient { BaseAddress = url })
                 {
                     HttpResponseMessage resposta;
                     try
@@ -150,7 +149,7 @@ namespace DeOlhoNoImposto_dwl
 
                         ItemDONI itemIBPT = new ItemDONI();
                         itemIBPT.NCM_NBS = responseModel.Codigo;
-                        itemIBPT.EX = (responseModel.EX.ToString()).TrimStart(new char[] { '0' });
+                        itemIBPT.EX = responseModel.EX.ToString().TrimStart('0');
                         itemIBPT.Tipo = responseModel.Tipo;
                         itemIBPT.Descricao = responseModel.Descricao;
                         itemIBPT.AliquotaFederalNac = responseModel.Nacional;
@@ -163,8 +162,7 @@ namespace DeOlhoNoImposto_dwl
                         itemIBPT.Versao = responseModel.Versao;
                         itemIBPT.Fonte = responseModel.Fonte;
 
-                        ItemDONI search;
-                        if (!listaDONI.TryGetValue(itemIBPT.ChaveBusca, out search)) listaDONI.Add(itemIBPT.ChaveBusca, itemIBPT);
+                        if (!listaDONI.ContainsKey(itemIBPT.ChaveBusca)) listaDONI.Add(itemIBPT.ChaveBusca, itemIBPT);
                     }
                 }
 
