@@ -180,7 +180,7 @@ namespace DeOlhoNoImposto_dwl
             char[] lcCode = { 'K', 'E', 'Y', '_', 'P', 'L', 'C' };
 
             code %= 10;
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < lcCode.Length; i++)
             {
                 lcCode[i] = (char)(lcCode[i] + code);
             }
@@ -193,7 +193,7 @@ namespace DeOlhoNoImposto_dwl
             char[] lcCode = { 'K', 'E', 'Y', '_', 'P', 'L', 'C' };
 
             code %= 10;
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < lcCode.Length; i++)
             {
                 lcCode[i] = (char)(lcCode[i] + code);
             }
@@ -204,14 +204,14 @@ namespace DeOlhoNoImposto_dwl
         public string CodeDecript(byte[] lcPalavra, char[] lcCode, int inicio, int tamanho)
         {
             StringBuilder retorno = new StringBuilder(tamanho);
-            int array = 0;
+            int indiceCode = 0;
             for (int i = inicio; i < inicio + tamanho; i++)
             {
-                retorno.Append((char)(lcPalavra[i] ^ lcCode[array]));
-                array++;
-                if (array >= lcCode.Length)
+                retorno.Append((char)(lcPalavra[i] ^ lcCode[indiceCode]));
+                indiceCode++;
+                if (indiceCode >= lcCode.Length)
                 {
-                    array = 0;
+                    indiceCode = 0;
                 }
             }
             return retorno.ToString();
